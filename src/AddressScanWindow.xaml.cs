@@ -473,7 +473,7 @@ namespace InsulationResistanceOnlineMonitor
             // Only BitField commands with segments get selection entries; for any other command
             // the list stays empty.
             if (SelectedCommand == null ||
-                SelectedCommand.WriteMode != RegisterWriteMode.BitField ||
+                SelectedCommand.WriteMode != WriteDataMode.MaskBits ||
                 SelectedCommand.BitFieldSegments == null)
             {
                 return;

@@ -3,7 +3,7 @@ namespace InsulationResistanceOnlineMonitor
     /// <summary>
     /// MainWindow
     /// </summary>
-    public class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class MainWindow : System.Windows.Window
     {
         private const int WmDeviceChange = 0x0219;
         private const int DbtDeviceNodesChanged = 0x0007;
@@ -14,11 +14,6 @@ namespace InsulationResistanceOnlineMonitor
         private bool _deviceNotificationsEnabled;
         private HelpWindow _helpWindow;
         private bool _scrollPending;
-        internal System.Windows.Controls.ColumnDefinition SplitterColumn;
-        internal System.Windows.Controls.ColumnDefinition LogColumn;
-        internal System.Windows.Controls.GridSplitter LogSplitter;
-        internal System.Windows.Controls.RichTextBox LogBox;
-        private bool _contentLoaded;
         public MainWindow()
         {
             this.InitializeComponent();
@@ -533,97 +528,42 @@ namespace InsulationResistanceOnlineMonitor
         }
 
         /// <summary>
-        /// InitializeComponent
+        /// 删除卡片所属的从机（其全部通道卡片一并移除）。先确认删除；若该从机已有历史记录，
+        /// 再询问是否一并清空。地址以当前 SlaveText 解析，无法解析时不询问历史记录。
         /// </summary>
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
+        private void RemoveSlave_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            if (_contentLoaded)
+            InsulationResistanceOnlineMonitor.ViewModels.PollTarget target = ResolvePollTarget(sender as System.Windows.FrameworkElement);
+            if (target == null)
             {
                 return;
             }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/绝缘电阻在线监测平台;component/mainwindow.xaml", System.UriKind.Relative);
 
-#line 1 "..\..\MainWindow.xaml"
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-
-#line default
-#line hidden
-        }
-
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
+            System.Windows.MessageBoxResult confirm = System.Windows.MessageBox.Show(
+                this,
+                string.Format("确定要删除从机 {0} 吗？\n该从机的全部通道卡片都将被移除。", target.SlaveText),
+                "删除从机",
+                System.Windows.MessageBoxButton.OKCancel,
+                System.Windows.MessageBoxImage.Question);
+            if (confirm != System.Windows.MessageBoxResult.OK)
             {
-                case 1:
-
-#line 394 "..\..\MainWindow.xaml"
-                    ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.OpenSystemConfig_Click);
-
-#line default
-#line hidden
-                    return;
-                case 2:
-
-#line 395 "..\..\MainWindow.xaml"
-                    ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.OpenSerialConnectionDialog_Click);
-
-#line default
-#line hidden
-                    return;
-                case 3:
-
-#line 396 "..\..\MainWindow.xaml"
-                    ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.OpenAddressScan_Click);
-
-#line default
-#line hidden
-                    return;
-                case 4:
-                    this.SplitterColumn = ((System.Windows.Controls.ColumnDefinition)(target));
-                    return;
-                case 5:
-                    this.LogColumn = ((System.Windows.Controls.ColumnDefinition)(target));
-                    return;
-                case 8:
-                    this.LogSplitter = ((System.Windows.Controls.GridSplitter)(target));
-                    return;
-                case 9:
-                    this.LogBox = ((System.Windows.Controls.RichTextBox)(target));
-                    return;
+                return;
             }
-            this._contentLoaded = true;
-        }
 
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IStyleConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
+            bool clearHistory = false;
+            byte address;
+            if (InsulationResistanceOnlineMonitor.ViewModels.PollTarget.TryParseSlaveAddress(target.SlaveText, out address)
+                && _viewModel.History.HasRecordsForSlave(address))
             {
-                case 6:
-
-#line 522 "..\..\MainWindow.xaml"
-                    ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.OpenHistoryRecords_Click);
-
-#line default
-#line hidden
-                    break;
-                case 7:
-
-#line 539 "..\..\MainWindow.xaml"
-                    ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.OpenCardProfileEditor_Click);
-
-#line default
-#line hidden
-                    break;
+                clearHistory = System.Windows.MessageBox.Show(
+                    this,
+                    string.Format("从机 {0} 存在历史记录。\n是否同时清空该从机的历史记录？", address),
+                    "清空历史记录",
+                    System.Windows.MessageBoxButton.YesNo,
+                    System.Windows.MessageBoxImage.Question) == System.Windows.MessageBoxResult.Yes;
             }
+
+            _viewModel.RemoveSlave(target, clearHistory);
         }
 
         private static readonly System.Windows.Media.Brush TimestampBrush = GetLogBrush("LogTimestampBrush", 127, 168, 204);

@@ -121,7 +121,7 @@ namespace InsulationResistanceOnlineMonitor
             if (string.IsNullOrEmpty(profileId)) return;
             foreach (var cmd in _card.PredefinedCommands)
             {
-                if (cmd == null || cmd.SpecialType != SpecialCommandType.Test || cmd.WriteMode != CommandWriteMode.Coil) continue;
+                if (cmd == null || cmd.SpecialType != SpecialCommandType.Test || cmd.WriteMode != WriteDataMode.MaskBits) continue;
                 if (cmd.BitFieldSegments == null || cmd.BitFieldSegments.Count == 0) continue;
                 var settings = _vm.GetCardCommandSettings(sa, profileId, _card.Channel, cmd.Name);
                 foreach (var segment in cmd.BitFieldSegments)
