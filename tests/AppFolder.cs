@@ -1,7 +1,8 @@
 /*
  * The program keeps device-types.json, settings.json and history/history.db in its base folder,
- * which for the tests is the test output folder. Every test that touches those files runs in
- * this one collection, and Reset puts the shipped device-types.json back and removes the rest.
+ * which for the tests is the test output folder. So the tests run one at a time (the attribute
+ * below), and Reset puts the shipped device-types.json back (from a copy the program
+ * never writes) and removes the rest.
  */
 using System;
 using System.IO;
@@ -18,7 +19,7 @@ namespace InsulationResistanceOnlineMonitor.Tests
     {
         public static readonly string BaseDirectory = AppDomain.CurrentDomain.BaseDirectory;
         private static readonly string DeviceTypesPath = Path.Combine(BaseDirectory, ConfigStorage.DeviceTypesFileName);
-        private static readonly string ShippedDeviceTypes = File.ReadAllText(DeviceTypesPath);
+        private static readonly string ShippedDeviceTypes = File.ReadAllText(Path.Combine(BaseDirectory, "shipped-device-types.json"));
 
         /// <summary>
         /// Restores the shipped device types, drops settings.json and empties the history table.

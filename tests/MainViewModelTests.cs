@@ -15,6 +15,7 @@ namespace InsulationResistanceOnlineMonitor.Tests
     public class MainViewModelTests : IDisposable
     {
         private readonly List<MainViewModel> _models = new List<MainViewModel>();
+        private readonly List<SerialBus> _buses = new List<SerialBus>();
 
         public MainViewModelTests()
         {
@@ -22,9 +23,21 @@ namespace InsulationResistanceOnlineMonitor.Tests
             AppFolder.Reset();
         }
 
+        /// <summary>
+        /// The ports close before the bus goes away: closing a pty whose peer is gone can wait
+        /// for ever on unsent bytes.
+        /// </summary>
         public void Dispose()
         {
             foreach (var model in _models) model.Shutdown();
+            foreach (var bus in _buses) bus.Dispose();
+        }
+
+        private SerialBus Bus(params ModbusSlave.SlaveConfig[] slaves)
+        {
+            var bus = new SerialBus(slaves);
+            _buses.Add(bus);
+            return bus;
         }
 
         private MainViewModel NewModel()
@@ -60,29 +73,28 @@ namespace InsulationResistanceOnlineMonitor.Tests
         [Fact]
         public void PortOpensClosesAndClosesWhenItsDeviceIsGone()
         {
-            using (var bus = new SerialBus(SerialBus.Monitor(1, 3580, 0)))
-            {
-                var model = NewModel();
-                model.SelectedPort = bus.ProgramPort + "-missing";
-                Assert.False(model.TryOpenPort());
-                Assert.True(Logged(model, "ERR", "打开串口"));
+            var bus = Bus(SerialBus.Monitor(1, 3580, 0));
+            var model = NewModel();
+            model.SelectedPort = bus.ProgramPort + "-missing";
+            Assert.False(model.TryOpenPort());
+            Assert.True(Logged(model, "ERR", "打开串口"));
 
-                model.SelectedPort = bus.ProgramPort;
-                model.ExecuteTogglePort();
-                Assert.True(model.IsBusy);
-                SerialBus.WaitUntil(() => !model.IsBusy);
-                Assert.True(model.IsPortOpen);
-                Assert.True(Logged(model, "SYS", "已打开"));
-                model.ExecuteTogglePort();
-                SerialBus.WaitUntil(() => !model.IsPortOpen);
+            model.SelectedPort = bus.ProgramPort;
+            model.ExecuteTogglePort();
+            Assert.True(model.IsBusy);
+            SerialBus.WaitUntil(() => !model.IsBusy);
+            Assert.True(model.IsPortOpen);
+            Assert.True(Logged(model, "SYS", "已打开"));
+            model.ExecuteTogglePort();
+            SerialBus.WaitUntil(() => Logged(model, "SYS", "串口已关闭"));
+            Assert.False(model.IsPortOpen);
 
-                Assert.True(model.TryOpenPort());
-                // The pty is no system serial port, so the refreshed list no longer holds it.
-                model.NotifySerialPortsChanged();
-                Assert.False(model.IsPortOpen);
-                Assert.True(Logged(model, "ERR", "已移除"));
-                Assert.Equal(bus.ProgramPort, NewModel().SelectedPort);
-            }
+            Assert.True(model.TryOpenPort());
+            // The pty is no system serial port, so the refreshed list no longer holds it.
+            model.NotifySerialPortsChanged();
+            Assert.False(model.IsPortOpen);
+            Assert.True(Logged(model, "ERR", "已移除"));
+            Assert.Equal(bus.ProgramPort, NewModel().SelectedPort);
         }
 
         [Fact]
@@ -107,83 +119,81 @@ namespace InsulationResistanceOnlineMonitor.Tests
         [Fact]
         public async Task ProbedSlavesAreAddedByTypeCodeAndUnknownOrUsedOnesSkipped()
         {
-            using (var bus = new SerialBus(SerialBus.Monitor(1, 3580, 0), SerialBus.Monitor(2, 3582, 0)))
+            var bus = Bus(SerialBus.Monitor(1, 3580, 0), SerialBus.Monitor(2, 3582, 0));
+            var model = OpenModel(bus);
+            int? code1 = await model.TryReadDeviceTypeCodeAsync(1, CancellationToken.None);
+            int? code2 = await model.TryReadDeviceTypeCodeAsync(2, CancellationToken.None);
+            Assert.Null(await model.TryReadDeviceTypeCodeAsync(9, CancellationToken.None));
+            var cancelled = new CancellationTokenSource();
+            cancelled.Cancel();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => model.TryReadDeviceTypeCodeAsync(1, cancelled.Token));
+
+            var twoChannels = new DeviceProfile { ProfileName = "双通道", ChannelCount = 2 };
+            model.Profiles.Add(twoChannels);
+            var probed = new List<MainViewModel.ProbedSlave>
             {
-                var model = OpenModel(bus);
-                int? code1 = await model.TryReadDeviceTypeCodeAsync(1, CancellationToken.None);
-                int? code2 = await model.TryReadDeviceTypeCodeAsync(2, CancellationToken.None);
-                Assert.Null(await model.TryReadDeviceTypeCodeAsync(9, CancellationToken.None));
-                var cancelled = new CancellationTokenSource();
-                cancelled.Cancel();
-                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => model.TryReadDeviceTypeCodeAsync(1, cancelled.Token));
+                new MainViewModel.ProbedSlave { Address = 1, Profile = DeviceTypeCodeResolver.ResolveProfile(model.Profiles, code1.Value) },
+                new MainViewModel.ProbedSlave { Address = 2, Profile = DeviceTypeCodeResolver.ResolveProfile(model.Profiles, code2.Value) },
+                new MainViewModel.ProbedSlave { Address = 9, Profile = null },
+                new MainViewModel.ProbedSlave { Address = 1, Profile = twoChannels },
+                new MainViewModel.ProbedSlave { Address = 3, Profile = twoChannels, Channels = new List<byte> { 0, 2, 5, 1 } }
+            };
+            Assert.Equal(3, model.AddProbedSlaves(probed));
 
-                var twoChannels = new DeviceProfile { ProfileName = "双通道", ChannelCount = 2 };
-                model.Profiles.Add(twoChannels);
-                var probed = new List<MainViewModel.ProbedSlave>
-                {
-                    new MainViewModel.ProbedSlave { Address = 1, Profile = DeviceTypeCodeResolver.ResolveProfile(model.Profiles, code1.Value) },
-                    new MainViewModel.ProbedSlave { Address = 2, Profile = DeviceTypeCodeResolver.ResolveProfile(model.Profiles, code2.Value) },
-                    new MainViewModel.ProbedSlave { Address = 9, Profile = null },
-                    new MainViewModel.ProbedSlave { Address = 1, Profile = twoChannels },
-                    new MainViewModel.ProbedSlave { Address = 3, Profile = twoChannels, Channels = new List<byte> { 0, 2, 5, 1 } }
-                };
-                Assert.Equal(3, model.AddProbedSlaves(probed));
-
-                Assert.Equal(new[] { "1", "2", "3", "3" }, model.ChannelCards.Select(c => c.SlaveText));
-                Assert.Equal(new byte[] { 0, 0, 1, 2 }, model.ChannelCards.Select(c => c.Channel));
-                Assert.Equal("MINEVIK3580C", model.ChannelCards[1].ProfileName);
-                Assert.True(model.IsSlaveAddressUsed(3));
-                Assert.Equal(4, model.GetFirstUnusedSlaveAddress());
-                model.SaveProfiles();
-                Assert.Equal(4, NewModel().ChannelCards.Count);
-            }
+            Assert.Equal(new[] { "1", "2", "3", "3" }, model.ChannelCards.Select(c => c.SlaveText));
+            Assert.Equal(new byte[] { 0, 0, 1, 2 }, model.ChannelCards.Select(c => c.Channel));
+            Assert.Equal("MINEVIK3580C", model.ChannelCards[1].ProfileName);
+            Assert.True(model.IsSlaveAddressUsed(3));
+            Assert.Equal(4, model.GetFirstUnusedSlaveAddress());
+            model.SaveProfiles();
+            Assert.Equal(4, NewModel().ChannelCards.Count);
         }
 
         [Fact]
         public void PollingFillsCardsJudgesMarksAbsentSlaveOfflineAndSavesHistory()
         {
-            using (var bus = new SerialBus(SerialBus.Monitor(1, 3580, (1 << 12) | 500), SerialBus.Monitor(2, 3582, (2 << 12) | 60, 1)))
-            {
-                var model = NewModel();
-                model.TogglePollingCommand.Execute(null);
-                Assert.True(Logged(model, "ERR", "串口未打开"));
-                model.SelectedPort = bus.ProgramPort;
-                Assert.True(model.TryOpenPort());
-                model.TogglePollingCommand.Execute(null);
-                Assert.True(Logged(model, "ERR", "启动轮询失败"));
-                Assert.False(model.IsPolling);
+            var bus = Bus(SerialBus.Monitor(1, 3580, (1 << 12) | 500), SerialBus.Monitor(2, 3582, (2 << 12) | 60, 1));
+            var model = NewModel();
+            model.TogglePollingCommand.Execute(null);
+            Assert.True(Logged(model, "ERR", "串口未打开"));
+            model.SelectedPort = bus.ProgramPort;
+            Assert.True(model.TryOpenPort());
+            model.TogglePollingCommand.Execute(null);
+            Assert.True(Logged(model, "ERR", "启动轮询失败"));
+            Assert.False(model.IsPolling);
 
-                AddSlave(model, 1, DeviceTypeCodeResolver.ProfileId3580);
-                AddSlave(model, 2, DeviceTypeCodeResolver.ProfileId3580C);
-                string error;
-                Assert.True(model.TryApplySystemConfig("1", "60", 0, false, out error));
-                model.TogglePollingCommand.Execute(null);
-                Assert.True(model.IsPolling);
+            AddSlave(model, 1, DeviceTypeCodeResolver.ProfileId3580);
+            AddSlave(model, 2, DeviceTypeCodeResolver.ProfileId3580C);
+            string error;
+            Assert.True(model.TryApplySystemConfig("1", "60", 0, false, out error));
+            model.TogglePollingCommand.Execute(null);
+            Assert.True(model.IsPolling);
 
-                var card1 = model.ChannelCards[0];
-                var card2 = model.ChannelCards[1];
-                SerialBus.WaitUntil(() => card1.HasResults && card2.HasResults && card2.IsOnline && model.History.HasRecordsForSlave(2));
-                Assert.Equal("500 MΩ", card1.Results[0].Fields[0].SubFieldsText);
-                var measurement2 = card2.Results[0].Fields[0];
-                Assert.True(measurement2.IsOverRange);
-                Assert.True(measurement2.IsAlarming);
-                Assert.NotEqual("", card1.LastUpdatedText);
+            var card1 = model.ChannelCards[0];
+            var card2 = model.ChannelCards[1];
+            SerialBus.WaitUntil(() => card1.HasResults && card2.HasResults && card2.IsOnline && model.History.HasRecordsForSlave(2));
+            // Stopped before looking, so the poll thread no longer rebuilds the cards.
+            model.TogglePollingCommand.Execute(null);
+            Assert.False(model.IsPolling);
+            SerialBus.WaitUntil(() => Logged(model, "SYS", "轮询已停止"));
+            Assert.Equal("500 MΩ", card1.Results[0].Fields[0].SubFieldsText);
+            var measurement2 = card2.Results[0].Fields[0];
+            Assert.True(measurement2.IsOverRange);
+            Assert.True(measurement2.IsAlarming);
+            Assert.NotEqual("", card1.LastUpdatedText);
 
-                long total;
-                var rows = model.History.GetFlatRowsByFilterPaged(null, null, 2, DeviceTypeCodeResolver.ProfileId3580C, 0, 1, 1, out total);
-                Assert.Equal(new[] { "04:0000", "04:0000", "04:0007" }, rows.Select(r => r.RegisterKey));
-                Assert.Equal(new[] { "阻值=60", "单位=GΩ", "报警=报警" }, rows.Select(r => r.RegisterName + "=" + r.DisplayValue));
+            long total;
+            var rows = model.History.GetFlatRowsByFilterPaged(null, null, 2, DeviceTypeCodeResolver.ProfileId3580C, 0, 1, 1, out total);
+            Assert.Equal(new[] { "04:0000", "04:0000", "04:0007" }, rows.Select(r => r.RegisterKey));
+            Assert.Equal(new[] { "阻值=60", "单位=GΩ", "报警=报警" }, rows.Select(r => r.RegisterName + "=" + r.DisplayValue));
 
-                // Slave 2 moves to another address, so its old one stays silent.
-                bus.Server.GetSlave(2).Write(0x20, 30);
-                SerialBus.WaitUntil(() => !card2.IsOnline && card2.Results[0].Fields.All(f => f.IsFailed));
-                Assert.True(Logged(model, "ERR", "轮询失败(从站 2"));
-                Assert.True(card1.IsOnline);
-
-                model.TogglePollingCommand.Execute(null);
-                Assert.False(model.IsPolling);
-                SerialBus.WaitUntil(() => Logged(model, "SYS", "轮询已停止"));
-            }
+            // Slave 2 moves to another address, so its old one stays silent.
+            bus.Server.GetSlave(2).Write(0x20, 30);
+            model.TogglePollingCommand.Execute(null);
+            SerialBus.WaitUntil(() => !card2.IsOnline && Logged(model, "ERR", "轮询失败(从站 2"));
+            model.TogglePollingCommand.Execute(null);
+            Assert.True(card2.Results[0].Fields.All(f => f.IsFailed));
+            Assert.True(card1.IsOnline);
         }
 
         [Fact]
@@ -231,72 +241,68 @@ namespace InsulationResistanceOnlineMonitor.Tests
         [Fact]
         public async Task CardCommandsReadWriteAndIssueTestsOnlyWhenTheDeviceIsIdle()
         {
-            using (var bus = new SerialBus(SerialBus.Monitor(1, 3580, (1 << 12) | 500)))
-            {
-                var model = OpenModel(bus);
-                var profile = Profile(model, DeviceTypeCodeResolver.ProfileId3580);
-                var write = new CommandDefinition { Name = "写备用", FunctionCode = 6, StartAddress = 0x30, WriteMode = WriteDataMode.UserInput, UserInputMax = 1000 };
-                profile.PredefinedCommands.Add(write);
-                AddSlave(model, 1, DeviceTypeCodeResolver.ProfileId3580);
-                var card = model.ChannelCards.Single();
-                var device = bus.Server.GetSlave(1);
+            var bus = Bus(SerialBus.Monitor(1, 3580, (1 << 12) | 500));
+            var model = OpenModel(bus);
+            var profile = Profile(model, DeviceTypeCodeResolver.ProfileId3580);
+            var write = new CommandDefinition { Name = "写备用", FunctionCode = 6, StartAddress = 0x30, WriteMode = WriteDataMode.UserInput, UserInputMax = 1000 };
+            profile.PredefinedCommands.Add(write);
+            AddSlave(model, 1, DeviceTypeCodeResolver.ProfileId3580);
+            var card = model.ChannelCards.Single();
+            var device = bus.Server.GetSlave(1);
 
-                card.SelectedPredefinedCommand = card.PredefinedCommands.First(c => c.Name == "读取测量值");
-                var result = await model.ExecuteCardCommandAsync(card);
-                Assert.True(result.Success, result.Message);
-                Assert.Equal("500 MΩ", card.Results.Single().Fields[0].SubFieldsText);
-                Assert.True(card.IsOnline);
+            card.SelectedPredefinedCommand = card.PredefinedCommands.First(c => c.Name == "读取测量值");
+            var result = await model.ExecuteCardCommandAsync(card);
+            Assert.True(result.Success, result.Message);
+            Assert.Equal("500 MΩ", card.Results.Single().Fields[0].SubFieldsText);
+            Assert.True(card.IsOnline);
 
-                card.SelectedPredefinedCommand = write;
-                card.PredefinedWriteValueText = "2000";
-                Assert.False((await model.ExecuteCardCommandAsync(card)).Success);
-                card.PredefinedWriteValueText = "321";
-                Assert.True((await model.ExecuteCardCommandAsync(card)).Success);
-                Assert.Equal(321, device.Holding[0x30]);
+            card.SelectedPredefinedCommand = write;
+            card.PredefinedWriteValueText = "2000";
+            Assert.False((await model.ExecuteCardCommandAsync(card)).Success);
+            card.PredefinedWriteValueText = "321";
+            Assert.True((await model.ExecuteCardCommandAsync(card)).Success);
+            Assert.Equal(321, device.Holding[0x30]);
 
-                var test = card.PredefinedCommands.First(c => c.SpecialType == SpecialCommandType.Test);
-                card.SelectedPredefinedCommand = test;
-                card.CurrentBitFieldSelections[0].SelectedFieldValue = 2;
-                result = await model.ExecuteCardCommandAsync(card);
-                Assert.True(result.Success, result.Message);
-                Assert.Equal(0x8002, device.Holding[0x10]);
-                Assert.Equal(2, model.GetCardCommandSettings(1, profile.ProfileId, 0, test.Name).Single(s => s.SegmentName == "测试电压").FieldValue);
-                result = await model.ExecuteCardCommandAsync(card);
-                Assert.False(result.Success);
-                Assert.Contains("正在测试中", result.Message);
-                Assert.True(Logged(model, "ERR", "正在测试中"));
+            var test = card.PredefinedCommands.First(c => c.SpecialType == SpecialCommandType.Test);
+            card.SelectedPredefinedCommand = test;
+            card.CurrentBitFieldSelections[0].SelectedFieldValue = 2;
+            result = await model.ExecuteCardCommandAsync(card);
+            Assert.True(result.Success, result.Message);
+            Assert.Equal(0x8002, device.Holding[0x10]);
+            Assert.Equal(2, model.GetCardCommandSettings(1, profile.ProfileId, 0, test.Name).Single(s => s.SegmentName == "测试电压").FieldValue);
+            result = await model.ExecuteCardCommandAsync(card);
+            Assert.False(result.Success);
+            Assert.Contains("正在测试中", result.Message);
+            Assert.True(Logged(model, "ERR", "正在测试中"));
 
-                var failed = await model.IssueTestCommandAsync(9, profile, test, 0x8000);
-                Assert.Equal(TestIssueOutcome.ReadFailed, failed.Outcome);
-                Assert.NotEmpty(failed.Detail);
-                Assert.Equal(TestIssueOutcome.NotApplicable, (await model.IssueTestCommandAsync(1, profile, write, 1)).Outcome);
+            var failed = await model.IssueTestCommandAsync(9, profile, test, 0x8000);
+            Assert.Equal(TestIssueOutcome.ReadFailed, failed.Outcome);
+            Assert.NotEmpty(failed.Detail);
+            Assert.Equal(TestIssueOutcome.NotApplicable, (await model.IssueTestCommandAsync(1, profile, write, 1)).Outcome);
 
-                model.IsBusy = true;
-                Assert.False((await model.ExecuteCardCommandAsync(card)).Success);
-                model.IsBusy = false;
-                // A slave that stops answering is marked offline.
-                device.Write(0x20, 40);
-                card.SelectedPredefinedCommand = card.PredefinedCommands.First(c => c.Name == "读取测量值");
-                Assert.False((await model.ExecuteCardCommandAsync(card)).Success);
-                Assert.False(card.IsOnline);
-            }
+            model.IsBusy = true;
+            Assert.False((await model.ExecuteCardCommandAsync(card)).Success);
+            model.IsBusy = false;
+            // A slave that stops answering is marked offline.
+            device.Write(0x20, 40);
+            card.SelectedPredefinedCommand = card.PredefinedCommands.First(c => c.Name == "读取测量值");
+            Assert.False((await model.ExecuteCardCommandAsync(card)).Success);
+            Assert.False(card.IsOnline);
         }
 
         [Fact]
         public void AutoTestSendsTheCardsLastSegmentValuesWhilePolling()
         {
-            using (var bus = new SerialBus(SerialBus.Monitor(1, 3580, (1 << 12) | 500)))
-            {
-                var model = OpenModel(bus);
-                AddSlave(model, 1, DeviceTypeCodeResolver.ProfileId3580);
-                model.SetCardCommandSegment(1, DeviceTypeCodeResolver.ProfileId3580, 0, "启动测试", "测试电压", 1);
-                string error;
-                Assert.True(model.TryApplySystemConfig("1", "1", 0, true, out error));
-                model.TogglePollingCommand.Execute(null);
-                // The shortest interval is one minute.
-                SerialBus.WaitUntil(() => Logged(model, "SYS", "测试已下发"), 75000);
-                Assert.Equal(1, bus.Server.GetSlave(1).Holding[0x10] & 0x1FFF);
-            }
+            var bus = Bus(SerialBus.Monitor(1, 3580, (1 << 12) | 500));
+            var model = OpenModel(bus);
+            AddSlave(model, 1, DeviceTypeCodeResolver.ProfileId3580);
+            model.SetCardCommandSegment(1, DeviceTypeCodeResolver.ProfileId3580, 0, "启动测试", "测试电压", 1);
+            string error;
+            Assert.True(model.TryApplySystemConfig("1", "1", 0, true, out error));
+            model.TogglePollingCommand.Execute(null);
+            // The shortest interval is one minute.
+            SerialBus.WaitUntil(() => Logged(model, "SYS", "测试已下发"), 75000);
+            Assert.Equal(1, bus.Server.GetSlave(1).Holding[0x10] & 0x1FFF);
         }
 
         [Fact]

@@ -15,7 +15,7 @@ namespace InsulationResistanceOnlineMonitor.Tests
             return new PollSlaveConfig
             {
                 SlaveAddress = address,
-                ReadTimeoutMs = 200,
+                ReadTimeoutMs = 500,
                 Commands = Enumerable.Range(0, commandCount).Select(i => new PollCommandConfig
                 {
                     SlaveAddress = address, Name = "读取测量值", FunctionCode = functionCode, StartAddress = 0, RegisterCount = 8
