@@ -60,6 +60,15 @@ namespace InsulationResistanceOnlineMonitor.Tests
             lock (model.LogLines) return model.LogLines.Any(l => l.Direction == direction && l.Message.Contains(text));
         }
 
+        /// <summary>
+        /// Reads state the poll thread may be changing; a read that meets a change counts as not yet.
+        /// </summary>
+        private static bool Seen(Func<bool> condition)
+        {
+            try { return condition(); }
+            catch (InvalidOperationException) { return false; }
+        }
+
         private static DeviceProfile Profile(MainViewModel model, string profileId)
         {
             return model.Profiles.Single(p => p.ProfileId == profileId);
@@ -172,6 +181,25 @@ namespace InsulationResistanceOnlineMonitor.Tests
             var card1 = model.ChannelCards[0];
             var card2 = model.ChannelCards[1];
             SerialBus.WaitUntil(() => card1.HasResults && card2.HasResults && card2.IsOnline && model.History.HasRecordsForSlave(2));
+
+            // A poll command saved while polling is read; its start has no register, so from the
+            // second read on its merged group is keyed by 0x21.
+            bus.Server.GetSlave(1).Holding[0x21] = 77;
+            var profile1 = Profile(model, DeviceTypeCodeResolver.ProfileId3580);
+            profile1.Registers.Add(new RegisterDefinition { FunctionCode = 3, Address = 0x21, DisplayName = "备用" });
+            var spare = new CommandDefinition { Name = "读备用", FunctionCode = 3, StartAddress = 0x20, RegisterCount = 2 };
+            profile1.PollCommands.Add(spare);
+            model.SaveProfiles();
+            var target1 = card1.Target;
+            SerialBus.WaitUntil(() => Seen(() => target1.Results.Any(g => g.FunctionCode == 3 && g.StartAddress == 0x21 && g.Fields.Single().Value == "77")));
+            // Saved elsewhere and reloaded: 0x22 is not served, so every read of the command now
+            // fails and marks its field.
+            var editor = NewModel();
+            Profile(editor, DeviceTypeCodeResolver.ProfileId3580).PollCommands.Single(c => c.Name == spare.Name).RegisterCount = 3;
+            editor.SaveProfiles();
+            model.ReloadProfiles();
+            SerialBus.WaitUntil(() => Seen(() => target1.FindField(3, 0x21).IsFailed));
+            Assert.True(card1.IsOnline);
             // Stopped before looking, so the poll thread no longer rebuilds the cards.
             model.TogglePollingCommand.Execute(null);
             Assert.False(model.IsPolling);
@@ -364,17 +392,23 @@ namespace InsulationResistanceOnlineMonitor.Tests
             var model = NewModel();
             AddSlave(model, 1, DeviceTypeCodeResolver.ProfileId3580);
             AddSlave(model, 2, DeviceTypeCodeResolver.ProfileId3580);
+            model.SetCardCommandSegment(1, DeviceTypeCodeResolver.ProfileId3580, 0, "启动测试", "测试电压", 1);
             var card = model.ChannelCards[0];
 
             card.SlaveText = "0x05";
+            Assert.Equal("5", card.SlaveText);
             Assert.True(model.IsSlaveAddressUsed(5));
             Assert.False(model.IsSlaveAddressUsed(1));
+            lock (model.LogLines) Assert.Single(model.LogLines, l => l.Message.Contains("从站地址 1 → 5"));
+            Assert.Null(model.GetCardCommandSettings(1, DeviceTypeCodeResolver.ProfileId3580, 0, "启动测试"));
             card.SlaveText = "2";
-            Assert.Equal("0x05", card.SlaveText);
+            Assert.Equal("5", card.SlaveText);
             Assert.True(Logged(model, "ERR", "已被占用"));
             card.SlaveText = "300";
-            Assert.Equal("0x05", card.SlaveText);
-            Assert.True(NewModel().IsSlaveAddressUsed(5));
+            Assert.Equal("5", card.SlaveText);
+            var again = NewModel();
+            Assert.True(again.IsSlaveAddressUsed(5));
+            Assert.Equal(1, again.GetCardCommandSettings(5, DeviceTypeCodeResolver.ProfileId3580, 0, "启动测试").Single().FieldValue);
         }
     }
 }

@@ -1231,7 +1231,12 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
         {
             Log("ERR", message);
             var target = FindTarget(cmd.SlaveAddress);
-            if (target != null) target.MarkResultFailed(ResultGroup.MakeKey(cmd.FunctionCode, cmd.StartAddress));
+            if (target == null) return;
+            // A merged group is keyed by its lowest field, which need not be the command's start.
+            int end = cmd.StartAddress + cmd.RegisterCount - 1;
+            var group = target.Results.FirstOrDefault(g => g.FunctionCode == cmd.FunctionCode
+                && g.Fields.Any(f => f.Address >= cmd.StartAddress && f.Address <= end));
+            if (group != null) target.MarkResultFailed(group.ResultKey);
         }
 
         private void OnPollingStopped(bool causedByError)
@@ -1706,7 +1711,8 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
 
         /// <summary>
         /// A card's edited slave text is taken when it parses to an address no other binding uses
-        /// and polling is stopped; otherwise the text goes back to the last accepted one.
+        /// and polling is stopped, and the card's test parameters move with it; otherwise the text
+        /// goes back to the last accepted one.
         /// </summary>
         private void Target_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
@@ -1725,9 +1731,18 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
                 Log("ERR", string.Format("从站地址「{0}」未修改: {1}", text, reason));
                 return;
             }
+            string shown = address.ToString(CultureInfo.InvariantCulture);
+            // Another form of the address is shown as the program writes it; that change comes
+            // back here and is taken then.
+            if (target.SlaveText != shown)
+            {
+                target.SlaveText = shown;
+                return;
+            }
             byte old = binding.SlaveAddress;
             binding.SlaveAddress = address;
             target.MarkSlaveTextAccepted();
+            foreach (var setting in _store.CardSettings.Where(s => s != null && s.SlaveAddress == old)) setting.SlaveAddress = address;
             SaveStore();
             Log("SYS", string.Format("从站地址 {0} → {1}", old, address));
         }
@@ -1773,17 +1788,19 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
         }
 
         /// <summary>
-        /// Writes device-types.json and lets every slave refresh what it derives from its profile.
+        /// Writes device-types.json, lets every slave refresh what it derives from its profile and
+        /// restarts a running poll, so what was saved is what is polled.
         /// </summary>
         public void SaveProfiles()
         {
             SaveStore();
             foreach (var target in _targets) target.RefreshDerivedColumns();
+            RestartPollingIfRunning();
         }
 
         /// <summary>
-        /// Re-reads device-types.json into Profiles and gives bindings and slaves their profile
-        /// again by id.
+        /// Re-reads device-types.json into Profiles, gives bindings and slaves their profile
+        /// again by id and restarts a running poll.
         /// </summary>
         public void ReloadProfiles()
         {
@@ -1805,6 +1822,7 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
             }
             CurrentProfile = FindProfile(currentId) ?? Profiles.FirstOrDefault();
             Log("SYS", "设备类型已重新加载");
+            RestartPollingIfRunning();
         }
 
         /// <summary>
