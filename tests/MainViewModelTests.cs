@@ -399,7 +399,7 @@ namespace InsulationResistanceOnlineMonitor.Tests
             Assert.Equal("5", card.SlaveText);
             Assert.True(model.IsSlaveAddressUsed(5));
             Assert.False(model.IsSlaveAddressUsed(1));
-            lock (model.LogLines) Assert.Single(model.LogLines, l => l.Message.Contains("从站地址 1 → 5"));
+            lock (model.LogLines) Assert.Equal("从站地址 1 → 5", model.LogLines.Single(l => l.Direction == "SYS" && l.Message.Contains("从站地址")).Message);
             Assert.Null(model.GetCardCommandSettings(1, DeviceTypeCodeResolver.ProfileId3580, 0, "启动测试"));
             card.SlaveText = "2";
             Assert.Equal("5", card.SlaveText);
