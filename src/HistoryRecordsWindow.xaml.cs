@@ -180,9 +180,11 @@ namespace InsulationResistanceOnlineMonitor
                 _currentProfileId = _vm.Profiles[0].ProfileId;
             }
 
-            // If the id matches no profile, the combo shows the first profile instead.
+            // If the id matches no profile, the combo shows the first profile instead, and the
+            // queries use that profile's id.
             var selectedProfile = _vm.Profiles.FirstOrDefault(p => p.ProfileId == _currentProfileId)
                 ?? _vm.Profiles.FirstOrDefault();
+            if (selectedProfile != null) _currentProfileId = selectedProfile.ProfileId;
             DeviceTypeCombo.SelectedItem = selectedProfile;
         }
 

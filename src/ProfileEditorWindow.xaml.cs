@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -50,6 +51,14 @@ namespace InsulationResistanceOnlineMonitor
         /// once; Save_Click leaves it unset.
         /// </summary>
         private bool _saveHandled;
+        /// <summary>
+        /// The handlers this window puts on the shared view model and on the selected profile's
+        /// Registers (held in _registersProfile); OnClosed removes them.
+        /// </summary>
+        private readonly PropertyChangedEventHandler _vmPropertyChanged;
+        private readonly EventHandler _currentProfileChanged;
+        private readonly NotifyCollectionChangedEventHandler _registersChanged;
+        private DeviceProfile _registersProfile;
 
         public ProfileEditorWindow(MainViewModel vm, ChannelCardViewModel card = null)
         {
@@ -79,23 +88,26 @@ namespace InsulationResistanceOnlineMonitor
             }
             // Switching profiles rebuilds the function-code choices and the filter, and re-raises
             // RegisterCountText.
-            _vm.PropertyChanged += (s, e) =>
+            _vmPropertyChanged = (s, e) =>
             {
                 if (e.PropertyName == "CurrentProfile") { RefreshFunctionCodeOptions(); _vm.OnPropertyChanged("RegisterCountText"); }
             };
-            // Each newly selected profile's Registers collection gets a handler, so adding or
-            // removing registers updates RegisterCountText.
-            _vm.CurrentProfileChanged += (s, e) =>
+            _vm.PropertyChanged += _vmPropertyChanged;
+            // The selected profile's Registers collection has the handler (the previously selected
+            // one loses it), so adding or removing registers updates RegisterCountText.
+            _registersChanged = (s2, e2) =>
             {
-                if (_vm.CurrentProfile != null)
-                {
-                    _vm.CurrentProfile.Registers.CollectionChanged += (s2, e2) =>
-                    {
-                        _vm.OnPropertyChanged("RegisterCountText");
-                    };
-                }
+                _vm.OnPropertyChanged("RegisterCountText");
             };
+            _currentProfileChanged = (s, e) =>
+            {
+                if (_registersProfile != null) _registersProfile.Registers.CollectionChanged -= _registersChanged;
+                _registersProfile = _vm.CurrentProfile;
+                if (_registersProfile != null) _registersProfile.Registers.CollectionChanged += _registersChanged;
+            };
+            _vm.CurrentProfileChanged += _currentProfileChanged;
             // Run once here because the handlers above fire only on later changes.
+            _currentProfileChanged(_vm, EventArgs.Empty);
             RefreshFunctionCodeOptions();
             _vm.OnPropertyChanged("RegisterCountText");
             // Taken before any edits, so the first save compares against the state at open.
@@ -352,6 +364,9 @@ namespace InsulationResistanceOnlineMonitor
                 HandleModifiedProfilesHistory();
                 _saveHandled = true;
             }
+            _vm.PropertyChanged -= _vmPropertyChanged;
+            _vm.CurrentProfileChanged -= _currentProfileChanged;
+            if (_registersProfile != null) _registersProfile.Registers.CollectionChanged -= _registersChanged;
             base.OnClosed(e);
         }
 

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using InsulationResistanceOnlineMonitor.ViewModels;
+using Microsoft.Data.Sqlite;
 using MiniExcelLibs;
 using Xunit;
 
@@ -54,12 +56,36 @@ namespace InsulationResistanceOnlineMonitor.Tests
             Assert.Equal(new[] { "1", "0" }, channel1.Select(r => r.DisplayValue));
             _store.GetFlatRowsByFilterPaged(T0.AddSeconds(1), T0.AddSeconds(2), 1, null, null, 1, 10, out total);
             Assert.Equal(2, total);
+            Assert.Equal(6, _store.GetAll().Count);
 
             _store.Clear(null, null, 2, null, null);
             Assert.False(_store.HasRecordsForSlave(2));
             Assert.True(_store.HasRecordsForSlave(1));
             _store.Clear();
             Assert.Equal(0, _store.GetRecordCount());
+
+            // A refused write survives the timer's tries, is reported to a caller that flushes and
+            // is written once the database takes it again.
+            using (var conn = new SqliteConnection("Data Source=" + Path.Combine(AppFolder.BaseDirectory, "history", "history.db")))
+            {
+                conn.Open();
+                var cmd = conn.CreateCommand();
+                cmd.CommandText = "CREATE TRIGGER refuse BEFORE INSERT ON HistoryRecords BEGIN SELECT RAISE(ABORT, 'refused'); END;";
+                cmd.ExecuteNonQuery();
+                try
+                {
+                    Add(9, 7, "A", 0, Item("04:0000", "阻值", "9"));
+                    Thread.Sleep(3500);
+                    Assert.Throws<SqliteException>(() => _store.HasRecordsForSlave(7));
+                }
+                finally
+                {
+                    cmd.CommandText = "DROP TRIGGER refuse;";
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            Assert.True(_store.HasRecordsForSlave(7));
+            Assert.Single(_store.GetAll());
         }
 
         [Fact]

@@ -67,6 +67,14 @@ namespace InsulationResistanceOnlineMonitor.Tests
                 SerialBus.WaitUntil(() => stoppedByError.HasValue);
                 Assert.False(stoppedByError.Value);
                 Assert.False(engine.IsRunning);
+
+                // A stop that comes before the loop's thread has begun still ends the run.
+                for (int i = 0; i < 20; i++)
+                {
+                    engine.Start(new[] { Slave(1) }, 1000);
+                    Assert.True(engine.Stop());
+                    Assert.False(engine.IsRunning);
+                }
             }
         }
     }

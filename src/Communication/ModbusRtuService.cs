@@ -247,6 +247,7 @@ namespace InsulationResistanceOnlineMonitor.Communication
             }
             catch (OperationCanceledException) { throw; }
             catch (TimeoutException) { return false; }
+            catch (System.IO.IOException) { return false; }
             catch
             {
                 // 任何协议级应答(正常/异常响应、CRC 错误)都说明从站存在

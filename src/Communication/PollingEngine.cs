@@ -200,10 +200,11 @@ namespace InsulationResistanceOnlineMonitor.Communication
                 _cyclePeriodMs = cyclePeriodMs;
                 _running = true;
                 // LongRunning gives the blocking serial loop its own thread rather than occupying
-                // a pool thread for the whole run.
+                // a pool thread for the whole run. The task takes no token, so a Stop that comes
+                // before the thread starts still runs PollLoop, whose finally clears the state.
                 _pollTask = Task.Factory.StartNew(
                     () => PollLoop(snapshot, token),
-                    token,
+                    CancellationToken.None,
                     TaskCreationOptions.LongRunning,
                     TaskScheduler.Default);
             }

@@ -49,8 +49,9 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
         /// </summary>
         private readonly object _cacheLock = new object();
         /// <summary>
-        /// Serialises Flush so two batches never drain the queue or insert at the same time, which
-        /// keeps each entry's rows contiguous by Id; the pivot grouping relies on that.
+        /// Serialises Flush (and Clear against it) so two batches never drain the queue or insert at
+        /// the same time, which keeps each entry's rows contiguous by Id; the pivot grouping relies
+        /// on that.
         /// </summary>
         private readonly object _flushLock = new object();
         /// <summary>
@@ -85,7 +86,8 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
             _dbPath = Path.Combine(dir, "history.db");
             InitDatabase();
             // First tick after 3000 ms, then every 3000 ms; the state argument is unused by Flush.
-            _flushTimer = new Timer(Flush, null, 3000, 3000);
+            // A failed timed write stays queued for the next tick.
+            _flushTimer = new Timer(state => { try { Flush(state); } catch (Exception) { } }, null, 3000, 3000);
         }
 
         /// <summary>
@@ -265,14 +267,16 @@ PRAGMA journal_mode=WAL;";
             // waiting for the timer.
             if (_pending.Count >= 100)
             {
-                Flush(null);
+                // A failed write stays queued for the timer's next tick.
+                try { Flush(null); } catch (Exception) { }
             }
         }
 
         /// <summary>
         /// Signature matches TimerCallback; callers outside the timer pass null. Drains the queue,
         /// inserts one row per item in a single transaction, then caches the batch. If the insert
-        /// throws, the batch is neither committed nor cached.
+        /// throws, the batch is neither committed nor cached but queued again, ahead of newer
+        /// entries, and the exception propagates.
         /// </summary>
         public void Flush(object state)
         {
@@ -292,56 +296,66 @@ PRAGMA journal_mode=WAL;";
 
                 if (batch.Count == 0) return;
 
-                // The batch has already been dequeued here, so an exception in this block leaves
-                // these entries out of both the queue and the database.
-                using (var conn = OpenConnection())
+                // The batch has already been dequeued here, so if this block throws, it goes back
+                // to the front of the queue for the next Flush, and the caller sees the error.
+                try
                 {
-                    conn.Open();
-                    using (var tx = conn.BeginTransaction())
+                    using (var conn = OpenConnection())
                     {
-                        using (var cmd = conn.CreateCommand())
+                        conn.Open();
+                        using (var tx = conn.BeginTransaction())
                         {
-                            cmd.Transaction = tx;
-                            cmd.CommandText = @"INSERT INTO HistoryRecords
-    (Timestamp, SlaveAddress, DeviceTypeId, Channel, RegisterKey, RegisterName, DisplayValue, Unit)
-VALUES (@ts, @slave, @dev, @channel, @rkey, @name, @val, @unit)";
-                            // The command is prepared once with typed parameters and only the
-                            // values change per row, avoiding a new command for each item.
-                            var pTs = cmd.Parameters.Add("@ts", SqliteType.Text);
-                            var pSlave = cmd.Parameters.Add("@slave", SqliteType.Integer);
-                            var pDev = cmd.Parameters.Add("@dev", SqliteType.Text);
-                            var pChannel = cmd.Parameters.Add("@channel", SqliteType.Integer);
-                            var pRKey = cmd.Parameters.Add("@rkey", SqliteType.Text);
-                            var pName = cmd.Parameters.Add("@name", SqliteType.Text);
-                            var pVal = cmd.Parameters.Add("@val", SqliteType.Text);
-                            var pUnit = cmd.Parameters.Add("@unit", SqliteType.Text);
-
-                            foreach (var entry in batch)
+                            using (var cmd = conn.CreateCommand())
                             {
-                                // Fixed-width text with milliseconds. All timestamps share this
-                                // layout, so string comparison in SQL matches chronological order;
-                                // BuildWhere relies on this.
-                                string tsStr = entry.Timestamp.ToString("yyyy-MM-dd HH:mm:ss.fff");
-                                pSlave.Value = entry.SlaveAddress;
-                                pDev.Value = entry.DeviceTypeId ?? "";
-                                pChannel.Value = (int)entry.Channel;
+                                cmd.Transaction = tx;
+                                cmd.CommandText = @"INSERT INTO HistoryRecords
+        (Timestamp, SlaveAddress, DeviceTypeId, Channel, RegisterKey, RegisterName, DisplayValue, Unit)
+    VALUES (@ts, @slave, @dev, @channel, @rkey, @name, @val, @unit)";
+                                // The command is prepared once with typed parameters and only the
+                                // values change per row, avoiding a new command for each item.
+                                var pTs = cmd.Parameters.Add("@ts", SqliteType.Text);
+                                var pSlave = cmd.Parameters.Add("@slave", SqliteType.Integer);
+                                var pDev = cmd.Parameters.Add("@dev", SqliteType.Text);
+                                var pChannel = cmd.Parameters.Add("@channel", SqliteType.Integer);
+                                var pRKey = cmd.Parameters.Add("@rkey", SqliteType.Text);
+                                var pName = cmd.Parameters.Add("@name", SqliteType.Text);
+                                var pVal = cmd.Parameters.Add("@val", SqliteType.Text);
+                                var pUnit = cmd.Parameters.Add("@unit", SqliteType.Text);
 
-                                // One database row per register item; all rows of an entry share
-                                // its timestamp, slave, device type and channel, which is how the
-                                // readers regroup them.
-                                foreach (var item in entry.Items)
+                                foreach (var entry in batch)
                                 {
-                                    pTs.Value = tsStr;
-                                    pRKey.Value = item.RegisterKey ?? "";
-                                    pName.Value = item.RegisterName ?? "";
-                                    pVal.Value = item.DisplayValue ?? "";
-                                    pUnit.Value = item.Unit ?? "";
-                                    cmd.ExecuteNonQuery();
+                                    // Fixed-width text with milliseconds. All timestamps share this
+                                    // layout, so string comparison in SQL matches chronological order;
+                                    // BuildWhere relies on this.
+                                    string tsStr = entry.Timestamp.ToString("yyyy-MM-dd HH:mm:ss.fff");
+                                    pSlave.Value = entry.SlaveAddress;
+                                    pDev.Value = entry.DeviceTypeId ?? "";
+                                    pChannel.Value = (int)entry.Channel;
+
+                                    // One database row per register item; all rows of an entry share
+                                    // its timestamp, slave, device type and channel, which is how the
+                                    // readers regroup them.
+                                    foreach (var item in entry.Items)
+                                    {
+                                        pTs.Value = tsStr;
+                                        pRKey.Value = item.RegisterKey ?? "";
+                                        pName.Value = item.RegisterName ?? "";
+                                        pVal.Value = item.DisplayValue ?? "";
+                                        pUnit.Value = item.Unit ?? "";
+                                        cmd.ExecuteNonQuery();
+                                    }
                                 }
+                                tx.Commit();
                             }
-                            tx.Commit();
                         }
                     }
+                }
+                catch (Exception)
+                {
+                    var requeue = new List<HistoryEntry>(batch);
+                    while (_pending.TryDequeue(out e)) requeue.Add(e);
+                    foreach (var entry in requeue) _pending.Enqueue(entry);
+                    throw;
                 }
 
                 // Caching happens only after a successful commit, so the cache never holds entries
@@ -360,19 +374,13 @@ VALUES (@ts, @slave, @dev, @channel, @rkey, @name, @val, @unit)";
         }
 
         /// <summary>
-        /// Returns the cached entries followed by every entry rebuilt from the database, in that
-        /// order.
+        /// Returns every entry rebuilt from the database once; the cached entries are all committed
+        /// there already.
         /// </summary>
         public List<HistoryEntry> GetAll()
         {
             Flush(null);
-            var result = new List<HistoryEntry>();
-            lock (_cacheLock)
-            {
-                result.AddRange(_cache);
-            }
-            result.AddRange(LoadFromDb("1=1", null));
-            return result;
+            return LoadFromDb("1=1", null);
         }
 
         /// <summary>
@@ -461,44 +469,48 @@ VALUES (@ts, @slave, @dev, @channel, @rkey, @name, @val, @unit)";
             bool anyFilter = start.HasValue || end.HasValue || slave.HasValue
                              || !string.IsNullOrEmpty(deviceTypeId) || channel.HasValue;
 
-            // 内存缓存与待写队列按相同条件擦除
-            if (!anyFilter)
+            // Taken like Flush, so a batch being written cannot land after this delete.
+            lock (_flushLock)
             {
-                lock (_cacheLock) { _cache.Clear(); }
-                HistoryEntry e;
-                // Drains the queue, discarding everything.
-                while (_pending.TryDequeue(out e)) { }
-            }
-            else
-            {
-                lock (_cacheLock)
+                // 内存缓存与待写队列按相同条件擦除
+                if (!anyFilter)
                 {
-                    // The in-memory match uses MatchesFilter, which mirrors BuildWhere, so memory
-                    // and database lose the same records.
-                    _cache.RemoveAll(e => MatchesFilter(e, start, end, slave, deviceTypeId, channel));
+                    lock (_cacheLock) { _cache.Clear(); }
+                    HistoryEntry e;
+                    // Drains the queue, discarding everything.
+                    while (_pending.TryDequeue(out e)) { }
                 }
-                // A ConcurrentQueue cannot remove items in place, so it is drained and survivors
-                // are re-enqueued in their original order.
-                var keep = new List<HistoryEntry>();
-                HistoryEntry item;
-                while (_pending.TryDequeue(out item))
+                else
                 {
-                    if (!MatchesFilter(item, start, end, slave, deviceTypeId, channel))
-                        keep.Add(item);
+                    lock (_cacheLock)
+                    {
+                        // The in-memory match uses MatchesFilter, which mirrors BuildWhere, so memory
+                        // and database lose the same records.
+                        _cache.RemoveAll(e => MatchesFilter(e, start, end, slave, deviceTypeId, channel));
+                    }
+                    // A ConcurrentQueue cannot remove items in place, so it is drained and survivors
+                    // are re-enqueued in their original order.
+                    var keep = new List<HistoryEntry>();
+                    HistoryEntry item;
+                    while (_pending.TryDequeue(out item))
+                    {
+                        if (!MatchesFilter(item, start, end, slave, deviceTypeId, channel))
+                            keep.Add(item);
+                    }
+                    foreach (var k in keep) _pending.Enqueue(k);
                 }
-                foreach (var k in keep) _pending.Enqueue(k);
-            }
 
-            // With no filter the clause is "1=1", so the DELETE removes every row.
-            var parameters = BuildWhere(start, end, slave, deviceTypeId, channel, out string whereClause);
-            using (var conn = OpenConnection())
-            {
-                conn.Open();
-                using (var cmd = conn.CreateCommand())
+                // With no filter the clause is "1=1", so the DELETE removes every row.
+                var parameters = BuildWhere(start, end, slave, deviceTypeId, channel, out string whereClause);
+                using (var conn = OpenConnection())
                 {
-                    cmd.CommandText = "DELETE FROM HistoryRecords WHERE " + whereClause + ";";
-                    AddParameters(cmd, parameters);
-                    cmd.ExecuteNonQuery();
+                    conn.Open();
+                    using (var cmd = conn.CreateCommand())
+                    {
+                        cmd.CommandText = "DELETE FROM HistoryRecords WHERE " + whereClause + ";";
+                        AddParameters(cmd, parameters);
+                        cmd.ExecuteNonQuery();
+                    }
                 }
             }
         }

@@ -51,9 +51,9 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
             get { return _profile; }
             set
             {
-                // Before switching to another profile, the handler is removed from the old one, so
-                // that profile no longer drives this binding's notifications.
-                if (_profile != null && !ReferenceEquals(_profile, value))
+                // The handler is removed from the old profile first, so that profile no longer
+                // drives this binding's notifications and the same profile is never handled twice.
+                if (_profile != null)
                     _profile.PropertyChanged -= Profile_PropertyChanged;
                 _profile = value;
                 if (_profile != null)
