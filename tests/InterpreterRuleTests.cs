@@ -34,6 +34,15 @@ namespace InsulationResistanceOnlineMonitor.Tests
             Assert.Equal(250.0, target.RawValueCache[new RegisterKey(7, 4, 0, 0)]);
             Assert.Equal(1.0, target.RawValueCache[new RegisterKey(7, 4, 0, 1)]);
             Assert.Equal(9.0, target.RawValueCache[new RegisterKey(7, 4, 1, 0)]);
+
+            // A two-word register whose second word lies beyond the read gives no field and is not
+            // cached, rather than failing the whole read.
+            profile.Registers.Add(new RegisterDefinition { FunctionCode = 4, Address = 1, DataType = DataType.UInt32 });
+            lookup = ResultInterpreter.BuildRegisterLookup(7, profile);
+            Assert.Single(ResultInterpreter.BuildResultFields(7, 4, 0, words, lookup));
+            var fresh = new PollTarget { Profile = profile };
+            ResultInterpreter.UpdateRawValueCache(fresh, 7, 4, 0, words, lookup);
+            Assert.False(fresh.RawValueCache.ContainsKey(new RegisterKey(7, 4, 1, 0)));
         }
 
         [Fact]

@@ -34,6 +34,8 @@ namespace InsulationResistanceOnlineMonitor.Tests
                 service.Close();
                 Assert.False(service.IsOpen);
                 Assert.Throws<InvalidOperationException>(() => service.ReadHoldingRegisters(1, 255, 1, CancellationToken.None));
+                // A closed port is no reply, so the probe reports the error rather than a station.
+                Assert.Throws<InvalidOperationException>(() => service.ProbeSlaveExists(1, 300, CancellationToken.None));
             }
         }
 

@@ -211,7 +211,8 @@ namespace InsulationResistanceOnlineMonitor.Communication
             // Any reply to 0x03 returns true at once. Only a TimeoutException, meaning no reply
             // before the deadline or no lock within the lock wait, falls through to the 0x04
             // attempt. Cancellation is rethrown in both attempts, so a stop request is never
-            // reported as a missing station.
+            // reported as a missing station, and so is the InvalidOperationException of a port
+            // that is not open, which is no reply either.
             try
             {
                 ReadHoldingRegisters(slaveAddress, 0, 1, cancellationToken, timeoutMs);
@@ -233,6 +234,7 @@ namespace InsulationResistanceOnlineMonitor.Communication
                 return true;
             }
             catch (System.IO.IOException) { return false; }
+            catch (InvalidOperationException) { throw; }
             catch
             {
                 return true;
@@ -248,6 +250,7 @@ namespace InsulationResistanceOnlineMonitor.Communication
             catch (OperationCanceledException) { throw; }
             catch (TimeoutException) { return false; }
             catch (System.IO.IOException) { return false; }
+            catch (InvalidOperationException) { throw; }
             catch
             {
                 // 任何协议级应答(正常/异常响应、CRC 错误)都说明从站存在

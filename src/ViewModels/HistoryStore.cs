@@ -1194,7 +1194,7 @@ PRAGMA journal_mode=WAL;";
 
         /// <summary>
         /// Stops the timer before the final flush so no new timed flush starts after disposal. Any
-        /// flush already running is serialised by _flushLock.
+        /// flush already running is waited for under _flushLock, even when it left the queue empty.
         /// </summary>
         public void Dispose()
         {
@@ -1203,7 +1203,7 @@ PRAGMA journal_mode=WAL;";
                 _flushTimer.Dispose();
                 _flushTimer = null;
             }
-            Flush(null);
+            lock (_flushLock) Flush(null);
         }
 
         /// <summary>透视导出的一行：一个(时间, 从站)组合及其各寄存器列的显示值。</summary>

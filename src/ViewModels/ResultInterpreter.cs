@@ -234,10 +234,10 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
                     raw[new RegisterKey(slave, functionCode, addr, 0)] = def.GetRawNumeric(values, i);
                     i++; // 跳过第2个word
                 }
-                else
+                else if (def.Length == 1)
                 {
-                    // One-word values, and two-word ones lacking their second word, are cached
-                    // through GetRawNumeric at this index.
+                    // One-word values are cached through GetRawNumeric at this index; a two-word
+                    // one lacking its second word is left out, as BuildResultFields leaves it.
                     raw[new RegisterKey(slave, functionCode, addr, 0)] = def.GetRawNumeric(values, i);
                 }
             }
