@@ -416,12 +416,12 @@ namespace InsulationResistanceOnlineMonitor
             var saveNames = GetSaveHistoryColumnNames(deviceTypeId, channel);
             var keyMap = BuildRegisterKeyMap(deviceTypeId, channel);
 
-            DataTable t = new DataTable();
-            t.Columns.Add(ColTime, typeof(string));
-            t.Columns.Add(ColSlave, typeof(string));
+            DataTable table = new DataTable();
+            table.Columns.Add(ColTime, typeof(string));
+            table.Columns.Add(ColSlave, typeof(string));
             // Value columns are strings because cells hold formatted text: values with units or
             // joined bit values.
-            foreach (string n in saveNames) t.Columns.Add(n, typeof(string));
+            foreach (string n in saveNames) table.Columns.Add(n, typeof(string));
 
             // 聚合: 时间+从站+通道 -> (列名 -> 字符串值)
             // 先把 BitField 行按 registerKey 分桶, 再统一格式化
@@ -438,7 +438,7 @@ namespace InsulationResistanceOnlineMonitor
                 DataRow dr;
                 if (!groupRow.TryGetValue(groupKey, out dr))
                 {
-                    dr = t.NewRow();
+                    dr = table.NewRow();
                     dr[ColTime] = r.TimestampText;
                     dr[ColSlave] = r.SlaveAddressText;
                     groupRow[groupKey] = dr;
@@ -467,7 +467,7 @@ namespace InsulationResistanceOnlineMonitor
                     else
                     {
                         // 非位域: 直接写入该列(数值 + 单位), 同列会被后续同桶行覆盖(正常一行一寄存器)
-                        if (!string.IsNullOrEmpty(colInfo.ColumnName) && t.Columns.Contains(colInfo.ColumnName))
+                        if (!string.IsNullOrEmpty(colInfo.ColumnName) && table.Columns.Contains(colInfo.ColumnName))
                         {
                             // A null DisplayValue gives an empty cell rather than the bare unit;
                             // e.g. 12.5 with unit MΩ shows 12.5MΩ.
@@ -478,7 +478,7 @@ namespace InsulationResistanceOnlineMonitor
                 else
                 {
                     // 找不到映射(例如已删除的设备类型): 按寄存器名写入同名的已有列
-                    if (!string.IsNullOrEmpty(r.RegisterName) && t.Columns.Contains(r.RegisterName))
+                    if (!string.IsNullOrEmpty(r.RegisterName) && table.Columns.Contains(r.RegisterName))
                     {
                         // Unmapped rows still fill a cell when their RegisterName equals an
                         // existing column name; otherwise the value is dropped.
@@ -514,7 +514,7 @@ namespace InsulationResistanceOnlineMonitor
                             sb.Append(bitVal);
                         }
                     }
-                    if (!string.IsNullOrEmpty(colInfo.ColumnName) && t.Columns.Contains(colInfo.ColumnName))
+                    if (!string.IsNullOrEmpty(colInfo.ColumnName) && table.Columns.Contains(colInfo.ColumnName))
                     {
                         dr[colInfo.ColumnName] = sb.ToString();
                     }
@@ -525,9 +525,9 @@ namespace InsulationResistanceOnlineMonitor
             // written.
             foreach (string gk in groupOrder)
             {
-                t.Rows.Add(groupRow[gk]);
+                table.Rows.Add(groupRow[gk]);
             }
-            return t;
+            return table;
         }
 
         private void ExecuteQuery()
@@ -559,10 +559,10 @@ namespace InsulationResistanceOnlineMonitor
                 }
 
                 // 没有可保存的寄存器列时给出明确提示(避免误以为查询失败)
-                byte eff = channelFilter ?? 0;
+                byte effectiveChannel = channelFilter ?? 0;
                 // Channel 0 stands in when no channel filter is set, so only shared registers
                 // count toward the columns while the selector is hidden.
-                List<string> saveNames = this.GetSaveHistoryColumnNames(_currentProfileId, eff);
+                List<string> saveNames = this.GetSaveHistoryColumnNames(_currentProfileId, effectiveChannel);
                 if (saveNames.Count == 0)
                 {
                     _totalGroups = 0;
@@ -574,16 +574,16 @@ namespace InsulationResistanceOnlineMonitor
                 }
 
                 // 分页查询, 同时取总组数用于分页计算
-                long totalRows;
-                // totalRows is treated as the group count for the whole filter and drives the
+                long totalGroups;
+                // totalGroups counts the groups of the whole filter and drives the
                 // pager, while rows holds only the requested page.
                 List<HistoryRecordRow> rows = History.GetFlatRowsByFilterPaged(
                     start, end, slave, _currentProfileId, channelFilter,
-                    _currentPage, _pageSize, out totalRows);
+                    _currentPage, _pageSize, out totalGroups);
 
-                _totalGroups = totalRows;
+                _totalGroups = totalGroups;
 
-                if (totalRows == 0)
+                if (totalGroups == 0)
                 {
                     RecordsGrid.ItemsSource = null;
                     UpdatePaginationUI();
@@ -594,11 +594,11 @@ namespace InsulationResistanceOnlineMonitor
 
                 // Ceiling division, e.g. 250 groups at 100 per page gives (250 + 99) / 100 = 3
                 // pages; the clamp keeps _currentPage within 1..totalPages for the pager display.
-                long totalPages = (totalRows + _pageSize - 1) / _pageSize;
+                long totalPages = (totalGroups + _pageSize - 1) / _pageSize;
                 if (_currentPage < 1) _currentPage = 1;
                 if (_currentPage > totalPages) _currentPage = (int)totalPages;
 
-                DataTable pivot = BuildPivotTable(rows, _currentProfileId, eff);
+                DataTable pivot = BuildPivotTable(rows, _currentProfileId, effectiveChannel);
                 RecordsGrid.ItemsSource = pivot.DefaultView;
 
                 UpdatePaginationUI();
@@ -607,9 +607,9 @@ namespace InsulationResistanceOnlineMonitor
                 // Slave shows 全部 when no slave filter is set, and channel shows 公共 when the
                 // selector is hidden.
                 StatusText.Text = string.Format("共 {0} 组采集记录(从站 {1}, 通道 {2}, 历史列 {3} 个)",
-                    totalRows,
+                    totalGroups,
                     slave.HasValue ? slave.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) : "全部",
-                    IsChannelSelectorVisible() ? eff.ToString(System.Globalization.CultureInfo.InvariantCulture) : "公共",
+                    IsChannelSelectorVisible() ? effectiveChannel.ToString(System.Globalization.CultureInfo.InvariantCulture) : "公共",
                     saveNames.Count);
             }
             catch (Exception ex)
@@ -630,28 +630,28 @@ namespace InsulationResistanceOnlineMonitor
             StorageInfoText.Text = string.Format("历史库:已使用 {0:F1} MB", mb);
 
             // 数值颜色: 默认灰, 接近阈值渐变为橙/红
-            System.Windows.Media.Brush col;
+            System.Windows.Media.Brush sizeBrush;
             // Checked from the highest threshold down, so each size gets one colour: the theme
             // brush below 1 GiB, then dark goldenrod, orange and red.
             if (sz >= WarnRedBytes)
             {
-                col = System.Windows.Media.Brushes.Red;
+                sizeBrush = System.Windows.Media.Brushes.Red;
             }
             else if (sz >= WarnOrangeBytes)
             {
-                col = System.Windows.Media.Brushes.Orange;
+                sizeBrush = System.Windows.Media.Brushes.Orange;
             }
             else if (sz >= WarnYellowBytes)
             {
-                col = System.Windows.Media.Brushes.DarkGoldenrod;
+                sizeBrush = System.Windows.Media.Brushes.DarkGoldenrod;
             }
             else
             {
                 // Resource lookup from the window's resource chain, used only below the lowest
                 // threshold.
-                col = (Brush)FindResource("TextSecondaryBrush");
+                sizeBrush = (Brush)FindResource("TextSecondaryBrush");
             }
-            StorageInfoText.Foreground = col;
+            StorageInfoText.Foreground = sizeBrush;
 
             // 顶部醒目预警条 (>=2GB)
             if (sz >= WarnOrangeBytes)
@@ -707,14 +707,14 @@ namespace InsulationResistanceOnlineMonitor
 
         private void UpdatePaginationUI()
         {
-            int tp = TotalPages;
+            int totalPages = TotalPages;
             // With no data this reads 第 1 / 0 页, since _currentPage stays at 1.
-            PageInfoText.Text = string.Format("第 {0} / {1} 页", _currentPage, tp);
-            bool enabled = tp > 0;
+            PageInfoText.Text = string.Format("第 {0} / {1} 页", _currentPage, totalPages);
+            bool enabled = totalPages > 0;
             FirstPageButton.IsEnabled = enabled && _currentPage > 1;
             PrevPageButton.IsEnabled = enabled && _currentPage > 1;
-            NextPageButton.IsEnabled = enabled && _currentPage < tp;
-            LastPageButton.IsEnabled = enabled && _currentPage < tp;
+            NextPageButton.IsEnabled = enabled && _currentPage < totalPages;
+            LastPageButton.IsEnabled = enabled && _currentPage < totalPages;
         }
 
         private void FirstPageButton_Click(object sender, RoutedEventArgs e)
@@ -747,10 +747,10 @@ namespace InsulationResistanceOnlineMonitor
 
         private void LastPageButton_Click(object sender, RoutedEventArgs e)
         {
-            int tp = TotalPages;
-            if (tp > 0 && _currentPage != tp)
+            int totalPages = TotalPages;
+            if (totalPages > 0 && _currentPage != totalPages)
             {
-                _currentPage = tp;
+                _currentPage = totalPages;
                 LoadPage();
             }
         }
@@ -767,14 +767,14 @@ namespace InsulationResistanceOnlineMonitor
                 return;
             }
 
-            int tp = TotalPages;
-            if (tp == 0)
+            int totalPages = TotalPages;
+            if (totalPages == 0)
             {
                 StatusText.Text = "暂无数据";
                 return;
             }
 
-            if (page > tp) page = tp;
+            if (page > totalPages) page = totalPages;
 
             if (page != _currentPage)
             {
@@ -835,8 +835,7 @@ namespace InsulationResistanceOnlineMonitor
 
             try
             {
-                byte ef = channelFilter ?? 0;
-                List<PivotColumnInfo> pivotCols = this.BuildPivotColumns(_currentProfileId, ef);
+                List<PivotColumnInfo> pivotCols = this.BuildPivotColumns(_currentProfileId, channelFilter ?? 0);
                 History.ExportXlsxPivot(dlg.FileName, start, end, slave, _currentProfileId, channelFilter, pivotCols);
                 StatusText.Text = "已导出: " + dlg.FileName;
                 _vm.Log("SYS", "历史记录已导出: " + dlg.FileName);
