@@ -204,8 +204,7 @@ PRAGMA journal_mode=WAL;";
         public long GetDatabaseSizeBytes()
         {
             if (!File.Exists(_dbPath)) return 0;
-            var info = new FileInfo(_dbPath);
-            return info.Length;
+            return new FileInfo(_dbPath).Length;
         }
 
         /// <summary>
@@ -718,10 +717,10 @@ PRAGMA journal_mode=WAL;";
                 // Reads the first row ahead. If there is one, the export continues from that row
                 // without running the query again. If there are none, an empty table with the same
                 // columns is exported instead, so the sheet still has the headers.
-                object v = enu.MoveNext() ? (object)EnumerateFromCurrent(enu) : (object)CreateEmptyPivotTable(columns);
+                object sheetData = enu.MoveNext() ? EnumerateFromCurrent(enu) : CreateEmptyPivotTable(columns);
                 // Runs inside the using block so the enumerator, and with it the database reader,
                 // is disposed only after the whole sheet is written.
-                exporter.Export(filePath, v, true, "Sheet1", true, config);
+                exporter.Export(filePath, sheetData, true, "Sheet1", true, config);
             }
         }
 
@@ -912,17 +911,17 @@ PRAGMA journal_mode=WAL;";
                 Dictionary<string, string> buf;
                 if (columns[i].IsBitField && bitBufs.TryGetValue(i, out buf))
                 {
-                    var sb2 = new StringBuilder();
+                    var sb = new StringBuilder();
                     foreach (string bn in columns[i].BitFieldNames)
                     {
                         string v;
                         if (buf.TryGetValue(bn ?? "", out v) && v != null)
                         {
-                            if (sb2.Length > 0) sb2.Append(' ');
-                            sb2.Append(v);
+                            if (sb.Length > 0) sb.Append(' ');
+                            sb.Append(v);
                         }
                     }
-                    row.Values[i] = sb2.ToString();
+                    row.Values[i] = sb.ToString();
                 }
             }
         }
@@ -1001,7 +1000,7 @@ PRAGMA journal_mode=WAL;";
                 if (pageIndex > totalPages) pageIndex = (int)totalPages;
 
                 int offset = (pageIndex - 1) * pageSize;
-                string pageCond = "Timestamp, SlaveAddress, Channel";
+                string groupKeyColumns = "Timestamp, SlaveAddress, Channel";
 
                 using (var cmd = conn.CreateCommand())
                 {
@@ -1011,7 +1010,7 @@ PRAGMA journal_mode=WAL;";
                         "CREATE TEMP TABLE IF NOT EXISTS _page_groups (ts TEXT, slave INTEGER, ch INTEGER);" +
                         "DELETE FROM _page_groups;" +
                         "INSERT INTO _page_groups " +
-                        "SELECT DISTINCT " + pageCond +
+                        "SELECT DISTINCT " + groupKeyColumns +
                         " FROM " + tableName + " WHERE " + where +
                         " ORDER BY Timestamp, SlaveAddress, Channel LIMIT @lim OFFSET @off;";
                     AddParameters(cmd, parameters);
