@@ -95,7 +95,7 @@ namespace InsulationResistanceOnlineMonitor
             _vm.PropertyChanged += _vmPropertyChanged;
             // The selected profile's Registers collection has the handler (the previously selected
             // one loses it), so adding or removing registers updates RegisterCountText.
-            _registersChanged = (s2, e2) =>
+            _registersChanged = (s, e) =>
             {
                 _vm.OnPropertyChanged("RegisterCountText");
             };
@@ -125,8 +125,8 @@ namespace InsulationResistanceOnlineMonitor
             _cardParameterRows.Clear();
             _card = FindCurrentCard();
             if (_card == null) return;
-            byte sa;
-            if (!PollTarget.TryParseSlaveAddress(_card.SlaveText, out sa)) return;
+            byte slaveAddress;
+            if (!PollTarget.TryParseSlaveAddress(_card.SlaveText, out slaveAddress)) return;
             var profile = _card.Target?.Profile;
             // Falls back to the id captured at open when the card currently has no profile.
             var profileId = profile != null ? profile.ProfileId : _cardProfileId;
@@ -135,7 +135,7 @@ namespace InsulationResistanceOnlineMonitor
             {
                 if (cmd == null || cmd.SpecialType != SpecialCommandType.Test || cmd.WriteMode != WriteDataMode.MaskBits) continue;
                 if (cmd.BitFieldSegments == null || cmd.BitFieldSegments.Count == 0) continue;
-                var settings = _vm.GetCardCommandSettings(sa, profileId, _card.Channel, cmd.Name);
+                var settings = _vm.GetCardCommandSettings(slaveAddress, profileId, _card.Channel, cmd.Name);
                 foreach (var segment in cmd.BitFieldSegments)
                 {
                     if (segment == null) continue;
@@ -161,7 +161,7 @@ namespace InsulationResistanceOnlineMonitor
                     // The initial selection goes through the constructor, so building rows writes
                     // nothing back; only later changes reach OnCardParameterChanged.
                     _cardParameterRows.Add(new CardTestParameterRow(
-                        sa,
+                        slaveAddress,
                         profileId,
                         _card.Channel,
                         cmd.Name,
@@ -198,9 +198,9 @@ namespace InsulationResistanceOnlineMonitor
                 if (card.Target?.Profile == null) continue;
                 if (!string.IsNullOrEmpty(_cardProfileId) &&
                     card.Target.Profile.ProfileId != _cardProfileId) continue;
-                byte sa;
+                byte cardAddress;
                 // Parsed addresses are compared, not the raw texts.
-                if (PollTarget.TryParseSlaveAddress(card.SlaveText, out sa) && sa == targetSlave) return card;
+                if (PollTarget.TryParseSlaveAddress(card.SlaveText, out cardAddress) && cardAddress == targetSlave) return card;
             }
             return null;
         }
@@ -317,7 +317,7 @@ namespace InsulationResistanceOnlineMonitor
             // The message shows device-types.json combined with the application base directory.
             MessageBox.Show(this,
                 "\u8bbe\u5907\u7c7b\u578b\u914d\u7f6e\u5df2\u4fdd\u5b58\u5230:\n" +
-                System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "device-types.json"),
+                System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Services.ConfigStorage.DeviceTypesFileName),
                 "\u4fdd\u5b58\u6210\u529f", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
@@ -444,7 +444,7 @@ namespace InsulationResistanceOnlineMonitor
                     TakeProfileSnapshots();
                     return;
                 }
-                bool named = _vm.ShowDeviceTypeName;
+                bool showNames = _vm.ShowDeviceTypeName;
                 var items = new List<string>();
                 foreach (var id in modified)
                 {
@@ -454,7 +454,7 @@ namespace InsulationResistanceOnlineMonitor
                     items.Add(p != null ? p.DisplayName : ("(已删除) " + id));
                 }
                 // With names hidden, the prompt gives only the count of modified types.
-                string prompt = named
+                string prompt = showNames
                     ? ("以下设备类型中保存历史的寄存器配置已修改:\n- " + string.Join("\n- ", items) +
                        "\n\n修改后历史记录的列结构可能与旧数据不匹配。\n是否清空这些类型的全部历史记录?")
                     : ("共有 " + modified.Count + " 个设备类型中保存历史的寄存器配置已修改。\n\n" +
@@ -466,14 +466,14 @@ namespace InsulationResistanceOnlineMonitor
                     {
                         // Only the profile id is passed; the other arguments are null.
                         _vm.History.Clear(null, null, null, id, null);
-                        if (named)
+                        if (showNames)
                         {
                             var p = _vm.Profiles.FirstOrDefault(x => x.ProfileId == id);
-                            string dn = p != null ? p.DisplayName : id;
-                            _vm.Log("SYS", "设备类型定义变更, 已清空类型[" + dn + "]的历史记录");
+                            string displayName = p != null ? p.DisplayName : id;
+                            _vm.Log("SYS", "设备类型定义变更, 已清空类型[" + displayName + "]的历史记录");
                         }
                     }
-                    if (!named) _vm.Log("SYS", "设备类型定义变更, 已清空 " + modified.Count + " 个类型的历史记录");
+                    if (!showNames) _vm.Log("SYS", "设备类型定义变更, 已清空 " + modified.Count + " 个类型的历史记录");
                 }
                 // Snapshots are retaken whether or not history was cleared, so the same change
                 // isn't asked about again.

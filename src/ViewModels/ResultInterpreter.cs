@@ -312,7 +312,7 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
             }
 
             // 绝缘监视继电器: ②报警状态 = D0031 Bit0 (与 ① 超量程分离)。
-            if (row.Profile.ProfileId == "9f2f548b7ab441e48d4c59630ef91558")
+            if (row.Profile.ProfileId == DeviceTypeCodeResolver.ProfileId3580C)
             {
                 // This block runs only for the profile whose ProfileId equals the fixed string.
                 // The alarm holds only when the cached value at function code 0x04, address
