@@ -1153,7 +1153,7 @@ namespace InsulationResistanceOnlineMonitor
             {
                 for (int addr = startAddr; addr <= endAddr; addr++)
                 {
-                    byte a = (byte)addr;
+                    byte slaveAddress = (byte)addr;
                     ct.ThrowIfCancellationRequested();
 
                     // Index done equals addr minus startAddr; for example, with start 10, address
@@ -1166,7 +1166,7 @@ namespace InsulationResistanceOnlineMonitor
                         // A false result is shown as offline(timeout). Other exceptions mark the
                         // row invalid with their message, while cancellation is rethrown to the
                         // outer handler.
-                        ok = _service.ProbeSlaveExists(a, timeoutMs, ct);
+                        ok = _service.ProbeSlaveExists(slaveAddress, timeoutMs, ct);
                         detail = ok ? "在线" : "离线(超时)";
                     }
                     catch (OperationCanceledException)

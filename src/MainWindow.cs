@@ -228,12 +228,12 @@ namespace InsulationResistanceOnlineMonitor
             InsulationResistanceOnlineMonitor.ViewModels.ChannelCardViewModel card = element?.DataContext as InsulationResistanceOnlineMonitor.ViewModels.ChannelCardViewModel;
             if (card == null)
             {
-                InsulationResistanceOnlineMonitor.ViewModels.PollTarget legacyTarget = ResolvePollTarget(element);
-                if (legacyTarget != null)
+                InsulationResistanceOnlineMonitor.ViewModels.PollTarget target = ResolvePollTarget(element);
+                if (target != null)
                 {
                     foreach (InsulationResistanceOnlineMonitor.ViewModels.ChannelCardViewModel c in _viewModel.ChannelCards)
                     {
-                        if (ReferenceEquals(c.Target, legacyTarget))
+                        if (ReferenceEquals(c.Target, target))
                         {
                             card = c;
                             break;

@@ -327,7 +327,7 @@ namespace InsulationResistanceOnlineMonitor.Communication
             byte[] body = new byte[]
             {
                 slaveAddress,
-                (byte)0x06,
+                0x06,
                 (byte)(registerAddress >> 8),
                 (byte)(registerAddress & 0xFF),
                 (byte)(value >> 8),

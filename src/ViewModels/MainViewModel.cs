@@ -928,7 +928,7 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
             TogglePollingCommand = new RelayCommand(p => { if (IsPolling) StopPolling(); else StartPolling(); }, null);
             AddSlaveCommand = new RelayCommand(p => { var h = AddSlaveDialogRequested; if (h != null) h(); }, null);
             HelpCommand = new RelayCommand(p => { var h = HelpDialogRequested; if (h != null) h(); }, null);
-            ExecuteCardCommand = new RelayCommand(p => { var task = ExecuteCardCommandAsync(p as ChannelCardViewModel); }, null);
+            ExecuteCardCommand = new RelayCommand(p => { _ = ExecuteCardCommandAsync(p as ChannelCardViewModel); }, null);
 
             _storage = new ConfigStorage(AppDomain.CurrentDomain.BaseDirectory);
             Service = new ModbusRtuService();
@@ -1077,7 +1077,7 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
         {
             if (IsPortOpen)
             {
-                var closing = ClosePortAsync();
+                _ = ClosePortAsync();
                 return;
             }
             if (IsBusy) return;
@@ -1100,7 +1100,7 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
                 _engine.Stop();
                 Service.Close();
             });
-            ClosedPort();
+            OnPortClosed();
             Log("SYS", "串口已关闭");
         }
 
@@ -1116,11 +1116,11 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
             StopAutoTest();
             _engine.Stop();
             Service.Close();
-            ClosedPort();
+            OnPortClosed();
             Log("ERR", string.Format("串口 {0} 已移除, 已停止轮询并关闭串口", name));
         }
 
-        private void ClosedPort()
+        private void OnPortClosed()
         {
             _openPortName = null;
             IsPolling = false;
@@ -1369,7 +1369,7 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
             long periodMs = (long)_settings.AutoTestInterval * (_settings.AutoTestIntervalUnitIndex == 1 ? 3600000L : 60000L);
             // System.Threading.Timer accepts at most 0xFFFFFFFE ms (about 49 days).
             periodMs = Math.Min(periodMs, 0xFFFFFFFEL);
-            _autoTestTimer = new Timer(state => RunOnContext(() => { var task = RunAutoTestAsync(); }), null, periodMs, periodMs);
+            _autoTestTimer = new Timer(state => RunOnContext(() => { _ = RunAutoTestAsync(); }), null, periodMs, periodMs);
         }
 
         private void StopAutoTest()

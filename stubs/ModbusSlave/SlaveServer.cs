@@ -184,17 +184,17 @@ namespace ModbusSlave
         {
             byte addr = frame[0], fc = frame[1];
             if (frame.Length != 8 || (fc != 0x03 && fc != 0x04 && fc != 0x06))
-                return Exception(addr, fc, 0x01);
+                return ExceptionReply(addr, fc, 0x01);
 
             ushort start = (ushort)((frame[2] << 8) | frame[3]);
             ushort word = (ushort)((frame[4] << 8) | frame[5]);
             if (fc == 0x06)
             {
                 byte[] echo = (byte[])frame.Clone();
-                return slave.Write(start, word) ? echo : Exception(addr, fc, 0x02);
+                return slave.Write(start, word) ? echo : ExceptionReply(addr, fc, 0x02);
             }
 
-            if (word < 1 || word > 125) return Exception(addr, fc, 0x03);
+            if (word < 1 || word > 125) return ExceptionReply(addr, fc, 0x03);
             var table = fc == 0x03 ? slave.Holding : slave.Input;
             var body = new byte[3 + word * 2];
             body[0] = addr;
@@ -203,14 +203,14 @@ namespace ModbusSlave
             for (int i = 0; i < word; i++)
             {
                 ushort value;
-                if (!table.TryGetValue((ushort)(start + i), out value)) return Exception(addr, fc, 0x02);
+                if (!table.TryGetValue((ushort)(start + i), out value)) return ExceptionReply(addr, fc, 0x02);
                 body[3 + i * 2] = (byte)(value >> 8);
                 body[4 + i * 2] = (byte)(value & 0xFF);
             }
             return AppendCrc(body);
         }
 
-        private static byte[] Exception(byte addr, byte fc, byte code)
+        private static byte[] ExceptionReply(byte addr, byte fc, byte code)
         {
             return AppendCrc(new byte[] { addr, (byte)(fc | 0x80), code });
         }
