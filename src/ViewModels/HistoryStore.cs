@@ -308,8 +308,8 @@ PRAGMA journal_mode=WAL;";
                             {
                                 cmd.Transaction = tx;
                                 cmd.CommandText = @"INSERT INTO HistoryRecords
-        (Timestamp, SlaveAddress, DeviceTypeId, Channel, RegisterKey, RegisterName, DisplayValue, Unit)
-    VALUES (@ts, @slave, @dev, @channel, @rkey, @name, @val, @unit)";
+    (Timestamp, SlaveAddress, DeviceTypeId, Channel, RegisterKey, RegisterName, DisplayValue, Unit)
+VALUES (@ts, @slave, @dev, @channel, @rkey, @name, @val, @unit)";
                                 // The command is prepared once with typed parameters and only the
                                 // values change per row, avoiding a new command for each item.
                                 var pTs = cmd.Parameters.Add("@ts", SqliteType.Text);
